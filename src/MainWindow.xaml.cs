@@ -16,7 +16,7 @@ namespace ModemInstaller;
 
 public partial class MainWindow : Window
 {
-    private const string AppsUrl = "https://apps.example/versions/main/Apps";
+    private static readonly string AppsUrl = Environment.GetEnvironmentVariable("MODEMINSTALLER_APPS_URL") ?? "https://apps.example/versions/main/Apps";
     private static readonly HttpClient _http = new() { Timeout = TimeSpan.FromMinutes(10) };
     private const string RegKey  = @"SOFTWARE\FenteBex\ModemInstaller";
 

@@ -1,0 +1,3 @@
+@echo off
+echo It is %TIME%.
+pause

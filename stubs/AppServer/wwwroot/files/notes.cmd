@@ -1,0 +1,3 @@
+@echo off
+echo Notes is installed.
+pause
