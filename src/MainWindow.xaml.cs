@@ -373,7 +373,8 @@ public partial class MainWindow : Window
                 }).ConfigureAwait(false);
 
                 SetStatus($"Downloading {app.Name}…");
-                await DownloadWithProgress(app.ExeUrl, exeDest, i, selected.Count).ConfigureAwait(false);
+                try { await DownloadWithProgress(app.ExeUrl, exeDest, i, selected.Count).ConfigureAwait(false); }
+                catch { File.Delete(exeDest); throw; }
 
                 // 2. Shortcuts + registry — return to thread pool immediately,
                 //    STA work happens on its own dedicated thread (not captured here)
@@ -432,6 +433,12 @@ public partial class MainWindow : Window
             string newPath = Path.Combine(dlg.SelectedPath.Trim(), "FenteBex_Data");
 
             if (string.Equals(oldPath, newPath, StringComparison.OrdinalIgnoreCase)) return;
+            if (newPath.StartsWith(Path.TrimEndingDirectorySeparator(oldPath) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+            {
+                MessageBox.Show("The new data location can't be inside the current one.\n\nChoose a folder outside it.",
+                    "Data Location", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
 
             var running = await Task.Run(GetRunningApps);
             if (running.Count > 0)
