@@ -433,7 +433,7 @@ public partial class MainWindow : Window
             string newPath = Path.Combine(dlg.SelectedPath.Trim(), "FenteBex_Data");
 
             if (string.Equals(oldPath, newPath, StringComparison.OrdinalIgnoreCase)) return;
-            if (newPath.StartsWith(Path.TrimEndingDirectorySeparator(oldPath) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+            if (IsUnder(oldPath, newPath))
             {
                 MessageBox.Show("The new data location can't be inside the current one.\n\nChoose a folder outside it.",
                     "Data Location", MessageBoxButton.OK, MessageBoxImage.Warning);
