@@ -160,7 +160,6 @@ public partial class MainWindow : Window
 
     private static AppEntry ParseEntry(JsonElement e)
     {
-        bool disabled = e.TryGetProperty("disabled", out JsonElement d) && d.ValueKind == JsonValueKind.True;
         return new AppEntry
         {
             Name         = e.GetProperty("name").GetString() ?? "",
@@ -172,7 +171,7 @@ public partial class MainWindow : Window
             SubDir       = TryGet(e, "subDir") ?? e.GetProperty("name").GetString() ?? "",
             ExeUrl       = TryGet(e, "exeUrl") ?? "",
             ExeName      = TryGet(e, "exeName") ?? "",
-            Disabled     = disabled,
+            Disabled     = e.TryGetProperty("disabled", out JsonElement d) && d.ValueKind == JsonValueKind.True,
             RunAfterInstall = e.TryGetProperty("runAfterInstall", out JsonElement r) && r.ValueKind == JsonValueKind.True
         };
     }
