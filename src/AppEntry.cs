@@ -12,7 +12,7 @@ namespace ModemInstaller
     {
         public string Name        { get; set; } = "";
         public string Description { get; set; } = "";
-        public string Icon        { get; set; }
+        public string? Icon       { get; set; }
         public string Color       { get; set; } = "#5865f2";
         public string Initial     { get; set; } = "?";
         public string InitialColor { get; set; } = "White";
@@ -67,7 +67,7 @@ namespace ModemInstaller
         public Visibility DeleteVisibility =>
             IsInstalled ? Visibility.Visible : Visibility.Collapsed;
 
-        public BitmapImage IconBitmap { get; set; }
+        public BitmapImage? IconBitmap { get; set; }
 
         public Visibility IconVisibility =>
             IconBitmap != null ? Visibility.Visible : Visibility.Collapsed;
@@ -75,7 +75,7 @@ namespace ModemInstaller
         public Visibility InitialVisibility =>
             IconBitmap == null ? Visibility.Visible : Visibility.Collapsed;
 
-        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
+        public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
 
         /// <summary>
         /// Call after assigning IconBitmap so the icon and the Initial fallback swap visibility.
